@@ -139,3 +139,15 @@ namespace GTFOCustomMusic
         }
     }
 }
+
+namespace GTFOCustomMusic
+{
+    /// <summary>What happens to GTFO's own music while ours plays.</summary>
+    public enum GameMusicMode { MuteWhilePlaying, Keep }
+
+    /// <summary>When the Extraction pool takes over.</summary>
+    public enum ExtractionTrigger { ExitScan, ObjectiveComplete, Never }
+
+    /// <summary>When a track's Stinger plays as suspense turns into combat.</summary>
+    public enum StingerUse { ScoutScream, Always, Never }
+}

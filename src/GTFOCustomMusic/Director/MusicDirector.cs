@@ -68,7 +68,7 @@ static class MusicDirector
 
     /// <summary>Extraction once the configured trigger has fired, otherwise alarm when hot, otherwise combat.</summary>
     private static Pool DesiredPool =>
-        PluginConfig.Extraction.Value == ExtractionTrigger.SignalDetected && Engagement.ExitScanStarted
+        PluginConfig.Extraction.Value == ExtractionTrigger.ExitScan && Engagement.ExitScanStarted
         || PluginConfig.Extraction.Value == ExtractionTrigger.ObjectiveComplete && Engagement.ObjectiveComplete
             ? Pool.Extraction
             : Engagement.Hot ? Pool.Alarm : Pool.Combat;

@@ -20,7 +20,7 @@ internal static class GameMusicMute
 
     public static void Tick()
     {
-        bool want = PluginConfig.GameMusic.Value == GameMusicMode.Duck &&
+        bool want = PluginConfig.GameMusic.Value == GameMusicMode.MuteWhilePlaying &&
                     (MusicPlayer.Active || BootSound.Playing);
         if (want == _muted) return;
 

@@ -51,7 +51,7 @@ internal static class MusicPlayer
         double at = s.PhaseAt > 0 ? SyncClock.ToLocal(s.PhaseAt) : SyncClock.Now;
         Plugin.Verbose($"State #{s.Seq} {s.Phase} track={s.Track:X8} in {at - SyncClock.Now:F3}s");
 
-        if (s.Phase == Phase.None)
+        if (s.Phase == Phase.Idle)
         {
             // Music off: fade out; a Reset cuts quickly.
             Retire(at, (s.Flags & StateFlags.Reset) != 0 ? 0.5 : PluginConfig.SuspenseFadeOut.Value);
