@@ -52,7 +52,7 @@ static class Game
         // A player's edits, read back at load.
         File.WriteAllText(Cfg, "[Detection]\nRoomWakeThreshold = 3\n\n[Debug]\nVerboseSignals = true\n");
         Paths.GameRootPath = Root;
-        Console.SetOut(new Tee(Out));
+        Console.SetOut(new Tee(Out)); AppDomain.CurrentDomain.ProcessExit += (_, _) => File.WriteAllText("/tmp/testlog.txt", Log);
         new Plugin().Load();
         CellSettingsApply.ApplyMasterVolume(1f);
         CellSettingsApply.ApplyMusicVolume(1f);
@@ -86,6 +86,7 @@ static class Game
         Time.timeScale = 1f;
         Engine.Focus(true);
         GameStateManager.ChangeState(eGameStateName.Lobby);
+        Run(0.05);
         Assert.True(RunUntil(() => !Engine.Sources.Any(s => s.name.Contains('#'))));
     }
 
