@@ -15,6 +15,7 @@ internal static class MusicPlayer
     private static readonly List<Voice> Fading = new();
     private static StatePacket _last;
     private static bool _haveState;
+    private static bool _waitingSync;
 
     public static float FocusMul = 1f;
     // GTFO's own volume sliders as a gain - see GameVolume.
@@ -24,6 +25,10 @@ internal static class MusicPlayer
     public static Phase Phase => _haveState ? _last.Phase : Phase.Idle;
     public static string TrackId => _current?.Def.Id ?? "-";
     private static readonly List<(double Host, double Local)> Converted = new();
+
+    // Anchors are converted once (see Local): a client holds a state until its clock has a first sample.
+    // SyncClock learns that we are a client a frame after the network does.
+    private static bool ClockReady => MusicNet.IsHost || !SyncClock.IsHost && SyncClock.Synced;
 
     public static void Init() => EnsureRoot();
 
@@ -48,6 +53,8 @@ internal static class MusicPlayer
 
         _last = s;
         _haveState = true;
+        _waitingSync = !ClockReady;
+        if (_waitingSync) return;
         double at = s.PhaseAt > 0 ? SyncClock.ToLocal(s.PhaseAt) : SyncClock.Now;
         Plugin.Verbose($"State #{s.Seq} {s.Phase} track={s.Track:X8} in {at - SyncClock.Now:F3}s");
 
@@ -129,6 +136,11 @@ internal static class MusicPlayer
 
     public static void Tick()
     {
+        if (_waitingSync && ClockReady)
+        {
+            _haveState = false;
+            Apply(_last);
+        }
         double now = SyncClock.Now;
         float volume = PluginConfig.MasterVolume.Value * GameVolumeMul * FocusMul;
 
