@@ -52,7 +52,7 @@ static class Game
         // A player's edits, read back at load.
         File.WriteAllText(Cfg, "[Detection]\nRoomWakeThreshold = 3\n\n[Debug]\nVerboseSignals = true\n");
         Paths.GameRootPath = Root;
-        Console.SetOut(new Tee(Out)); AppDomain.CurrentDomain.ProcessExit += (_, _) => File.WriteAllText("/tmp/testlog.txt", Log);
+        Console.SetOut(new Tee(Out));
         new Plugin().Load();
         CellSettingsApply.ApplyMasterVolume(1f);
         CellSettingsApply.ApplyMusicVolume(1f);
@@ -87,6 +87,8 @@ static class Game
         Engine.Focus(true);
         GameStateManager.ChangeState(eGameStateName.Lobby);
         Run(0.05);
+        // A state a test applied out of a level: no level end fades it.
+        GTFOCustomMusic.Audio.MusicPlayer.StopAll(0.1);
         Assert.True(RunUntil(() => !Engine.Sources.Any(s => s.name.Contains('#'))));
     }
 

@@ -47,13 +47,16 @@ public class LoadTests
     [Fact]
     public void MissingPlaylistLeavesItEmptyAndTheSameFilesHashTheSame()
     {
-        Game.Start();
+        Game.Lobby();
         var hash = PlaylistStore.Hash;
         var keys = PlaylistStore.Tracks.Select(t => t.Key).ToList();
-        PlaylistStore.Load(Path.Combine(Game.Root, "nowhere"));
-        Assert.Empty(PlaylistStore.Tracks);
+        PluginConfig.MusicFolder.Value = Path.Combine(Game.Root, "nowhere");
+        Input.Press(KeyCode.F10);
+        Assert.True(Game.RunUntil(() => PlaylistStore.Tracks.Count == 0));
         Assert.Contains("nowhere/playlist.json not found", Game.Log);
-        PlaylistStore.Load(Game.Music);
+        PluginConfig.MusicFolder.Value = "";
+        Input.Press(KeyCode.F10);
+        Assert.True(Game.RunUntil(() => PlaylistStore.Tracks.Count > 0));
         Assert.NotEqual(0u, hash);
         Assert.Equal(hash, PlaylistStore.Hash);
         Assert.Equal(keys, PlaylistStore.Tracks.Select(t => t.Key));
