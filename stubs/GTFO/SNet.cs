@@ -126,15 +126,20 @@ namespace SNetwork
 
             public void Send(string kind, ulong from, string name, byte[] data)
             {
-                lock (_out)
+                // A player that left: the packet is dropped, and its reader reports it gone.
+                try
                 {
-                    _out.Write(kind);
-                    _out.Write(from);
-                    _out.Write(name);
-                    _out.Write(data.Length);
-                    _out.Write(data);
-                    _out.Flush();
+                    lock (_out)
+                    {
+                        _out.Write(kind);
+                        _out.Write(from);
+                        _out.Write(name);
+                        _out.Write(data.Length);
+                        _out.Write(data);
+                        _out.Flush();
+                    }
                 }
+                catch (IOException) { }
             }
         }
     }
