@@ -46,14 +46,15 @@ public class LobbyTests
             Assert.True(Game.RunUntil(() => Said().Contains("Clip ready: b.wav (3.0s)"), 10));
             Assert.DoesNotContain("different playlist", Game.Log);
 
-            // Same position on both copies: the client's status line against the host's own, modulo the 3 s loop.
+            // Same position on both copies: the client's status line lies between the host's own before and after it (3 s loop).
             Game.Run(0.5);
-            var host = Game.Sound("b.wav")!.Value.Pos;
+            var before = Game.Sound("b.wav")!.Value.Pos;
             client.StandardInput.WriteLine("status");
             Assert.True(Game.RunUntil(() => Said().Contains("[status] b.wav at "), 5));
+            var span = (Game.Sound("b.wav")!.Value.Pos - before + 3) % 3;
             var line = Said().Split('\n').First(l => l.StartsWith("[status] b.wav at "));
             var pos = double.Parse(line.Split(' ')[3].TrimEnd('s'), System.Globalization.CultureInfo.InvariantCulture);
-            Assert.InRange((pos - host + 4.5) % 3 - 1.5, -0.05, 0.15);
+            Assert.InRange((pos - before + 3.05) % 3 - 0.05, -0.05, span + 0.05);
 
             client.StandardInput.WriteLine("hurt");
             Assert.True(Game.RunUntil(() => Game.Log.Contains("Signal PlayerHurt enemy=0 from=Player" + client.Id), 5));
