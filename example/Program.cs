@@ -65,6 +65,13 @@ void Run(string line)
     string Arg(int i) => w.Length > i ? w[i] : throw new ArgumentException("missing argument");
     int Count() => w.Length > 1 ? int.Parse(w[1]) : 1;
     T Parse<T>(string s) where T : struct, Enum => Enum.Parse<T>(s, true);
+    List<EnemyAgent> Spawn(int n)
+    {
+        var spawned = Enumerable.Range(0, n).Select(_ => new EnemyAgent()).ToList();
+        enemies.AddRange(spawned);
+        spawned.ForEach(e => e.Setup());
+        return spawned;
+    }
     IEnumerable<EnemyAgent> Alive(bool awake) => enemies.Where(e => e.Alive && (e.AI.m_mode == AgentMode.Agressive) == awake);
 
     switch (w[0])
@@ -74,14 +81,7 @@ void Run(string line)
         case "key": Input.Press(Parse<KeyCode>(Arg(1))); break;
         case "focus": Engine.Focus(Arg(1) == "on"); break;
         case "pause": Time.timeScale = Arg(1) == "on" ? 0f : 1f; break;
-        case "spawn":
-            for (var i = 0; i < Count(); i++)
-            {
-                var e = new EnemyAgent();
-                enemies.Add(e);
-                e.Setup();
-            }
-            break;
+        case "spawn": Spawn(Count()); break;
         case "wake": foreach (var e in Alive(false).Take(Count()).ToList()) e.AI.ModeChange(AgentMode.Agressive); break;
         case "sleep": foreach (var e in Alive(true).Take(Count()).ToList()) e.AI.ModeChange(AgentMode.Hibernate); break;
         case "kill": foreach (var e in Alive(true).Concat(Alive(false)).Take(Count()).ToList()) e.OnDead(); break;
@@ -95,7 +95,11 @@ void Run(string line)
             var target = Alive(true).Concat(Alive(false)).FirstOrDefault() ?? throw new InvalidOperationException("no enemy");
             if (w[0] == "hit") target.Damage.BulletDamage(10f, local); else target.Damage.MeleeDamage(10f, local);
             break;
-        case "wave": Mastermind.TriggerSurvivalWave(); break;
+        case "wave":
+            // A survival wave: its enemies come in awake.
+            Mastermind.TriggerSurvivalWave();
+            foreach (var e in Spawn(4)) e.AI.ModeChange(AgentMode.Agressive);
+            break;
         case "alarm" when Arg(1) == "on":
             var puzzle = new ChainedPuzzleInstance { Data = { TriggerAlarmOnActivate = true } };
             alarms.Add(puzzle);

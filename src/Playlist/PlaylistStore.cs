@@ -109,7 +109,7 @@ namespace GTFOCustomMusic.Playlist
 
                 t.Key = Fnv(2166136261, Encoding.UTF8.GetBytes(t.Id));
                 if (t.Key == 0) t.Key = 1;  // 0 means "no track" on the wire
-                foreach (var f in t.Files().Where(f => f.Source == null)) hash = Fnv(hash, f.Bytes);
+                foreach (var f in t.Files().Select(f => f.Source ?? f).Distinct()) hash = Fnv(hash, f.Bytes);
                 next.Tracks.Add(t);
                 next.ByKey[t.Key] = t;
                 foreach (var pool in t.Pools.Distinct()) next.Pools[pool].Add(t);

@@ -53,11 +53,13 @@ public struct HelloPacket
     public uint PlaylistHash;
 }
 
+/// <summary>Client -> host: our raw clock when sent.</summary>
 public struct PingPacket
 {
     public double ClientT;
 }
 
+/// <summary>Host -> client: the ping's time back, with the host's raw clock.</summary>
 public struct PongPacket
 {
     public double ClientT;
