@@ -35,14 +35,12 @@ namespace UnityEngine
     public class Component : Object
     {
         public Component(IntPtr ptr) : base(ptr) { }
-        public GameObject gameObject { get; internal set; } = null!;
     }
 
     public class Transform : Component
     {
         public Transform(IntPtr ptr) : base(ptr) { }
-        public Transform? parent { get; private set; }
-        public void SetParent(Transform p, bool worldPositionStays) => parent = p;
+        public void SetParent(Transform p, bool worldPositionStays) { }
     }
 
     public class MonoBehaviour : Component
@@ -65,7 +63,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component
         {
             var c = (T)Activator.CreateInstance(typeof(T), IntPtr.Zero)!;
-            c.gameObject = this;
             c.name = name;
             Components.Add(c);
             Engine.Add(c);
