@@ -27,11 +27,10 @@ namespace GTFOCustomMusic.Playlist
 
         private static volatile Loaded _loaded = new();
 
+        // Entries are deserialized from the parsed document (comments and trailing commas already allowed there).
         private static readonly JsonSerializerOptions Json = new()
         {
             PropertyNameCaseInsensitive = true,
-            ReadCommentHandling = JsonCommentHandling.Skip,
-            AllowTrailingCommas = true,
             Converters = { new JsonStringEnumConverter() },
         };
 
