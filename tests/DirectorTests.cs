@@ -121,6 +121,23 @@ public class DirectorTests
         WardenObjectiveManager.OnLocalPlayerStartExpeditionExitScan();
         Assert.True(Game.RunUntil(() => MusicDirector.Pool == Pool.Extraction));
         Assert.Equal("charlie", MusicPlayer.TrackId);
+
+        // A pool with no tracks: the episode keeps its track on into combat.
+        var extraction = PlaylistStore.PoolTracks(Pool.Extraction);
+        var charlie = Game.Track("charlie");
+        extraction.Remove(charlie);
+        try
+        {
+            Game.Level("bravo");
+            Alarm();
+            Assert.True(Reaches(Phase.Suspense));
+            WardenObjectiveManager.OnLocalPlayerStartExpeditionExitScan();
+            Game.Run(0.1);
+            Game.Post(eGameEvent.PlayerHurtGirth);
+            Assert.True(Reaches(Phase.Combat));
+            Assert.Equal("bravo", MusicPlayer.TrackId);
+        }
+        finally { extraction.Add(charlie); }
     }
 
     [Fact]

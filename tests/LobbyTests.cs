@@ -97,6 +97,29 @@ public class LobbyTests
     }
 
     [Fact]
+    public void ClientHoldsAStateUntilItsClockSyncsAndAStopMeanwhileDropsIt()
+    {
+        Game.Lobby();
+        var master = typeof(SNet).GetProperty(nameof(SNet.Master))!;
+        var before = master.GetValue(null);
+        master.SetValue(null, new SNet_Player { Lookup = 1 });
+        try
+        {
+            Game.Run(0.05);
+            MusicPlayer.Apply(new StatePacket { Seq = int.MaxValue, Phase = Phase.Combat, Track = Game.Track("bravo").Key, PlaylistHash = PlaylistStore.Hash, Flags = StateFlags.Reset });
+            MusicPlayer.StopAll(0.1);
+            SyncClock.OnPong(SyncClock.Raw - 0.01, SyncClock.Raw);
+            Game.Run(0.3);
+            Assert.False(MusicPlayer.Active);
+        }
+        finally
+        {
+            master.SetValue(null, before);
+            Game.Run(0.05);
+        }
+    }
+
+    [Fact]
     public void StateFromAHostWithAnotherPlaylistIsWarnedAbout()
     {
         Game.Lobby();

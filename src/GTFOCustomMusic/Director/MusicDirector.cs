@@ -126,8 +126,8 @@ static class MusicDirector
                     EndEpisode(now + lead);
                     break;
                 }
-                // The episode's pool moved up and the current track isn't in it: restart suspense with a track from that pool.
-                if ((byte)EpisodePool != _state.Pool && !PoolHas(EpisodePool, _track))
+                // The episode's pool moved up to one with tracks and the current track isn't in it: restart suspense with a track from that pool.
+                if ((byte)EpisodePool != _state.Pool && !PoolHas(EpisodePool, _track) && PlaylistStore.PoolTracks(EpisodePool).Count > 0)
                 {
                     _state.Pool = (byte)EpisodePool;
                     _track = TakeNext(EpisodePool, _track);

@@ -124,7 +124,7 @@ internal static class MusicPlayer
     public static void StopAll(double fade)
     {
         Retire(SyncClock.Now, fade);
-        _haveState = false;     // don't let the next state look like a duplicate of the one we just killed
+        _haveState = _waitingSync = false;     // don't let the next state look like a duplicate of the one we just killed, nor a held one come back
     }
 
     /// <summary>Halts the current voice and every fading one.</summary>
