@@ -97,7 +97,7 @@ public class LobbyTests
     }
 
     [Fact]
-    public void ClientHoldsAStateUntilItsClockSyncsAndAStopMeanwhileDropsIt()
+    public void StopBeforeTheClockSyncsDropsTheStateAClientHolds()
     {
         Game.Lobby();
         var master = typeof(SNet).GetProperty(nameof(SNet.Master))!;
