@@ -15,7 +15,7 @@ internal sealed class LoopChain
     private const double StartSlack = 0.05;
 
     private readonly AudioFile _file;
-    private readonly LoopChain.Slot[] _slots = new LoopChain.Slot[2];
+    private readonly Slot[] _slots = new Slot[2];
     private readonly long _maxIterations;
 
     private long _nextIter = -1;        // next iteration to schedule, -1 = first call picks

@@ -69,7 +69,7 @@ internal static class Engagement
         _levelStart = SyncClock.Now;
         foreach (var t in Enemies.Values) t.Awake = false;
         foreach (var pointer in Reactors.Keys.ToList())
-            Reactors[pointer] = (Reactors[pointer].Item1, eReactorStatus.Inactive_Idle);
+            Reactors[pointer] = (Reactors[pointer].Reactor, eReactorStatus.Inactive_Idle);
     }
 
     /// <summary>One signal from a player's local detection.</summary>

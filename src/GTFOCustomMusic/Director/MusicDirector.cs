@@ -4,7 +4,6 @@ using GTFOCustomMusic.Playlist;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TrackDef = GTFOCustomMusic.Playlist.TrackDef;
 
 namespace GTFOCustomMusic.Director;
 

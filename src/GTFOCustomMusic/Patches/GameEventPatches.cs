@@ -100,7 +100,7 @@ static class FallPatches
     static void Stamp(Dam_PlayerDamageBase d)
     {
         if (d != null && d.Owner != null)
-            FellAt[d.Owner!.Pointer] = UnityEngine.Time.realtimeSinceStartup;
+            FellAt[d.Owner.Pointer] = UnityEngine.Time.realtimeSinceStartup;
     }
 
     [HarmonyPatch(typeof(Dam_SyncedDamageBase), nameof(Dam_SyncedDamageBase.FallDamage))]
